@@ -11,6 +11,7 @@ using SubiektGTTools.Features.Shell;
 using SubiektGTTools.Features.Wizard;
 using SubiektGTTools.Infrastructure.License;
 using SubiektGTTools.Infrastructure.Persistence;
+using SubiektGTTools.Infrastructure.Services;
 using SubiektGTTools.Infrastructure.Update;
 
 namespace SubiektGTTools.Platforma;

@@ -2,18 +2,6 @@ using System.Windows;
 
 namespace SubiektGTTools.Features.Wizard;
 
-public enum DuplicateResolution
-{
-    /// <summary>Dla każdej grupy zostaw pierwszy wiersz, pozostałe oznacz jako Pominięty.</summary>
-    KeepFirst,
-    /// <summary>Dla każdej grupy zostaw ostatni wiersz, pozostałe oznacz jako Pominięty.</summary>
-    KeepLast,
-    /// <summary>Oznacz wszystkie duplikaty (wszystkie wiersze grup) jako Pominięty.</summary>
-    SkipAll,
-    /// <summary>Anuluj — nie zmieniaj nic w zaznaczeniu (plik został załadowany, ale nie przeliczamy).</summary>
-    Cancel
-}
-
 public sealed record DuplicateGroup(string Key, IReadOnlyList<int> Rows);
 
 public partial class DuplicatesDialog : Window
@@ -70,8 +58,8 @@ public partial class DuplicatesDialog : Window
     private void OnCancelClick(object sender, RoutedEventArgs e)
     {
         Result = DuplicateResolution.Cancel;
-        // Closing by the window frame also returns false, but Result then keeps its default,
-        // KeepFirst.
+        // Closing by the window frame also returns false, and Result then keeps its default,
+        // Cancel.
         DialogResult = false;
     }
 }

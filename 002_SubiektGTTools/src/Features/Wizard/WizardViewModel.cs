@@ -1325,7 +1325,7 @@ public partial class WizardViewModel : ObservableObject
         wynikTable.Columns.Add("__Status");
         wynikTable.Columns.Add("__Uwagi");
 
-        var progress = new Progress<int>(p =>
+        IProgress<int> progress = new Progress<int>(p =>
         {
             if (!ImportTrwa) return;
             // Reports are posted to the UI thread and can arrive after the finally block has
