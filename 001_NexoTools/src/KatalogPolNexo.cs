@@ -230,10 +230,10 @@ public sealed class KatalogPolNexo : IKatalogPol
         // merges duplicates that differ only in letter case.
         return new()
         {
-            [TypImportu.Towar] = Filtr(VisibleFields.Towary),
-            [TypImportu.Kontrahent] = Filtr(VisibleFields.Kontrahenci),
-            [TypImportu.Dokument] = Filtr(VisibleFields.Dokumenty),
-            [TypImportu.Skladnik] = Filtr(VisibleFields.Skladniki)
+            [TypImportu.Towary] = Filtr(VisibleFields.Towary),
+            [TypImportu.Kontrahenci] = Filtr(VisibleFields.Kontrahenci),
+            [TypImportu.Dokumenty] = Filtr(VisibleFields.Dokumenty),
+            [TypImportu.SkladnikiKompletow] = Filtr(VisibleFields.Skladniki)
         };
     }
 }

@@ -282,7 +282,7 @@ internal static class DokumentyNexoSfera
 
     private static string Klucz(ProcessedRecord r, KluczImportu klucz) => klucz switch
     {
-        KluczImportu.Kod => r.tw_PodstKodKresk ?? "",
+        KluczImportu.Ean => r.tw_PodstKodKresk ?? "",
         KluczImportu.Symbol => r.tw_Symbol ?? "",
         KluczImportu.Id => r.tw_Id > 0 ? r.tw_Id.ToString(CultureInfo.InvariantCulture) : "",
         _ => "",
@@ -306,7 +306,7 @@ internal static class DokumentyNexoSfera
         // The chosen key gets priority 1. With Symbol chosen, a symbol match beats a barcode
         // match. Ties go to the lowest Id, so several barcode units of one product still give one
         // result.
-        var (pr1, pr2) = klucz == KluczImportu.Kod ? (1, 2) : (2, 1);
+        var (pr1, pr2) = klucz == KluczImportu.Ean ? (1, 2) : (2, 1);
         return c.QueryFirstOrDefault<int>("""
             SELECT TOP 1 AsId FROM (
                 SELECT j.Asortyment_Id AS AsId, @prKod AS Pr

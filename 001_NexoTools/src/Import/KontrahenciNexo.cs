@@ -93,7 +93,7 @@ public sealed class KontrahenciNexo
 
     /// <summary>
     /// Returns (id, null) for a match. Returns (null, null) when nothing matches or the key field
-    /// is empty or unusable, and the record then counts as new. With NrWlasny the symbol column
+    /// is empty or unusable, and the record then counts as new. With the Id key the symbol column
     /// carries the numeric Id, and zero, negative or non-numeric values never match.
     /// </summary>
     private static (int? id, string? blad) ZnajdzPoKluczu(SqlConnection sql, ProcessedRecord r, KluczImportu klucz)
@@ -109,7 +109,7 @@ public sealed class KontrahenciNexo
                     return (id, null);
                 }
                 break;
-            case KluczImportu.Nip:
+            case KluczImportu.Ean:
                 if (!WalidacjaNexo.Puste(r.adr_Nip) && !WalidacjaNexo.Czysc(r.adr_Nip))
                 {
                     var nip = WalidacjaNexo.NormalizujNip(r.adr_Nip);
@@ -126,7 +126,7 @@ public sealed class KontrahenciNexo
                     return (kandydaci.FirstOrDefault()?.Id, null);
                 }
                 break;
-            case KluczImportu.NrWlasny:
+            case KluczImportu.Id:
                 if (int.TryParse(r.adr_Symbol?.Trim(), out var nrw) && nrw > 0)
                     return (sql.QueryFirstOrDefault<int?>(
                         "SELECT Id FROM ModelDanychContainer.Podmioty WHERE Id = @id", new { id = nrw }), null);
@@ -146,7 +146,7 @@ ORDER BY Id", new { nip }).ToList();
     private string? Przygotuj(PlanKontrahenta p, ProcessedRecord r, KluczImportu klucz, SqlConnection sql, string cs, Uwagi uw)
     {
         // Symbol. Z kluczem „nr własny" to numer już podany, a nie żądanie zmiany.
-        if (!WalidacjaNexo.Puste(r.adr_Symbol) && klucz != KluczImportu.NrWlasny)
+        if (!WalidacjaNexo.Puste(r.adr_Symbol) && klucz != KluczImportu.Id)
         {
             // Przygotuj returns either an error text that stops the record or null. Problems that
             // only leave a field unchanged become notes. A symbol can be replaced but not cleared.

@@ -45,7 +45,7 @@ public sealed class TowaryNexo
         // what the record asks for.
         if (opcje == null)
         {
-            opcje = new CleanupOptions(czyscAktywny: false, czyscEAN: false, czyscCeny: false, czyscOpisy: false, czyscSymboleDostawcow: false, czyscKategorie: false, czyscProducenta: false, czyscGabaryt: false);
+            opcje = new CleanupOptions();
         }
         try
         {
@@ -56,7 +56,7 @@ public sealed class TowaryNexo
             string item2 = tuple.text;
             // Only a match found by barcode counts here. Przygotuj then leaves the primary barcode
             // alone, since it is the very code that matched.
-            bool flag = klucz == KluczImportu.Kod && item != null;
+            bool flag = klucz == KluczImportu.Ean && item != null;
             // A non-null reason means the key was ambiguous, with two items sharing the barcode.
             // The record is skipped rather than guessing which one to update.
             if (item2 != null)
@@ -166,7 +166,7 @@ public sealed class TowaryNexo
 
     private static (TowarSql istniejacy, string pominMedia) ZnajdzPoKluczu(SqlConnection sql, ProcessedRecord r, KluczImportu klucz)
     {
-        if (klucz == KluczImportu.Kod)
+        if (klucz == KluczImportu.Ean)
         {
             // An empty barcode or the clear marker cannot serve as a key, so it is treated as not
             // found.

@@ -1,6 +1,5 @@
 using Dapper;
 using Microsoft.Data.SqlClient;
-using NexoTools.ViewModels;
 using Serilog;
 using SubiektGTTools.Application.Services;
 using SubiektGTTools.Platforma;

@@ -1,5 +1,3 @@
-using SubiektTools.Core.ImportExport.KatalogPol;
-
 namespace NexoTools.Pomoc;
 
 /// <summary>
