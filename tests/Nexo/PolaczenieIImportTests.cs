@@ -2,6 +2,7 @@ using System.Diagnostics;
 using NexoTools.Dane;
 using NexoTools.Import;
 using NexoTools.Nexo;
+using SubiektGTTools.Application.Services;
 using SubiektGTTools.Domain.Models;
 
 namespace NexoTools.Tests.Nexo;
@@ -35,6 +36,37 @@ public class PolaczenieIImportTests
     }
 
     [Fact]
+    public async Task Ustawienia_polaczenia_sprawdzane_po_kolei_i_zapisane()
+    {
+        var vm = new PolaczenieNexoViewModel(new UstawieniaNexo());
+        Assert.Equal((@"(local)\INSERTNEXO", true, true), (vm.Serwer, vm.AutentykacjaWindows, vm.KomunikatBlad));
+
+        async Task<string> Sprawdz()
+        {
+            Assert.False(await vm.SprawdzAsync());
+            Assert.True(vm.KomunikatBlad);
+            return vm.Komunikat;
+        }
+
+        Assert.Equal("Wybierz instalację nexo albo wskaż jej folder Binaries.", await Sprawdz());
+        var katalog = TestProfil.NowyKatalog();
+        File.WriteAllText(Path.Combine(katalog, "InsERT.Moria.Sfera.dll"), "");
+        vm.KatalogNexo = katalog;
+        Assert.Equal("Wybierz bazę nexo.", await Sprawdz());
+        vm.Baza = " Nexo_Firma ";
+        vm.AutentykacjaSql = true;
+        Assert.Equal("Wpisz login SQL albo wybierz logowanie Windows.", await Sprawdz());
+        vm.AutentykacjaWindows = true;
+        Assert.Equal("Wpisz operatora nexo.", await Sprawdz());
+
+        vm.Operator = "Szef ";
+        var magazyn = new MagazynUstawienNexo(Path.Combine(TestProfil.NowyKatalog(), "polaczenie.json"));
+        magazyn.Zapisz(vm.DoUstawien());
+        var u = magazyn.Wczytaj();
+        Assert.Equal((katalog, "Nexo_Firma", "Szef", true), (u.KatalogNexo, u.Baza, u.Operator, u.Kompletne));
+    }
+
+    [Fact]
     public async Task Polaczenie_bez_ustawien_albo_bez_sfery_w_folderze_zwraca_blad()
     {
         var (sfera, magazyn) = Niepolaczona();
@@ -46,6 +78,11 @@ public class PolaczenieIImportTests
         Assert.False(await sfera.ConnectAsync());
         Assert.Equal("W folderze „" + katalog + "” nie ma Sfery nexo. Wskaż instalację nexo w ustawieniach połączenia.", sfera.LastError);
         Assert.False(sfera.IsConnected);
+
+        // Bez połączenia nazwy i pola własne z bazy są puste, a kreator zostaje przy etykietach katalogu.
+        var pola = new PolaWlasneNexo(sfera);
+        Assert.Same(NazwyZBazy.Brak, await pola.WczytajNazwyAsync());
+        Assert.Empty(await pola.ZaladujDlaTowaruAsync());
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using SubiektGTTools.Application.Services;
 using SubiektGTTools.Domain.Models;
+using SubiektGTTools.Features.Wizard;
 using SubiektGTTools.Platforma;
 
 namespace NexoTools.Tests.Platforma;
@@ -75,5 +76,14 @@ public class RegulyPlatformyTests
         Assert.Contains("tw_Nazwa", widoczne);
         Assert.DoesNotContain("tc_CenaNetto2", widoczne);
         Assert.DoesNotContain("tc_CenaBrutto10", widoczne);
+    }
+
+    [Fact]
+    public void Raport_csv_cytuje_pola_a_klucz_nip_porownuje_same_cyfry()
+    {
+        Assert.Equal("\"ab\"\"c\"", WizardViewModel.Csv("ab\"c"));
+        Assert.Equal("\"\"", WizardViewModel.Csv(null));
+        Assert.Equal("5260250274", WizardViewModel.NormalizujIdent(" PL 526-025-02-74", isNip: true));
+        Assert.Equal("PL 526", WizardViewModel.NormalizujIdent(" PL 526 ", isNip: false));
     }
 }
