@@ -2,6 +2,7 @@
 // z pozycjami w pamięci uchwytu; zastępnik nie prowadzi stanów magazynowych.
 
 using System.Linq.Expressions;
+using InsERT.Moria.API;
 using InsERT.Moria.ModelDanych;
 using InsERT.Moria.Sfera;
 using InsERT.Mox.ObiektyBiznesowe;
@@ -98,7 +99,7 @@ public sealed class KolekcjaDokumentow<TObiekt> where TObiekt : class, IDokument
     }
 
     public TObiekt? Znajdz(Expression<Func<Dokument, bool>> warunek) =>
-        _uchwyt.Tabela<Dokument>().AsQueryable().FirstOrDefault(warunek) is { } dane ? _obiekt(dane) : null;
+        new DaneKolekcji<Dokument>(_uchwyt).Pierwszy(warunek) is { } dane ? _obiekt(dane) : null;
 }
 
 /// <summary>Dokument z pozycjami. Przeliczenie sumuje wartości brutto po rabacie w kwotę do zapłaty.</summary>

@@ -168,8 +168,7 @@ namespace InsERT.Moria.API
 
         public TObiekt Utworz() => _obiekt(new T());
 
-        public TObiekt? Znajdz(Expression<Func<T, bool>> warunek) =>
-            Uchwyt.Tabela<T>().AsQueryable().FirstOrDefault(warunek) is { } dane ? _obiekt(dane) : null;
+        public TObiekt? Znajdz(Expression<Func<T, bool>> warunek) => Dane.Pierwszy(warunek) is { } dane ? _obiekt(dane) : null;
 
         public TObiekt Znajdz(T dane) => _obiekt(dane);
 
