@@ -62,7 +62,7 @@ public static class InstalacjeNexo
 
     /// <summary>Instalacja, której Sfera ma wersję bazy; null, gdy takiej nie ma.</summary>
     public static InstalacjaNexo? PasujacaDoBazy(IEnumerable<InstalacjaNexo> instalacje, WersjaBazyNexo wersjaBazy) =>
-        instalacje.FirstOrDefault(i => i.WersjaSfery != null && i.WersjaSfery == wersjaBazy.Wersja);
+        instalacje.FirstOrDefault(i => i.WersjaSfery == wersjaBazy.Wersja);
 
     /// <summary>
     /// Wersja nexo zapisana w bazie z ustawień (tabela <c>ModelDanychContainer.WersjaBazy</c>);
