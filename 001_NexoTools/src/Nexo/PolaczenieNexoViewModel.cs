@@ -42,8 +42,8 @@ public partial class PolaczenieNexoViewModel : ObservableObject
     }
     [ObservableProperty] private string _loginSql = "";
     /// <summary>
-    /// This is not observable. The window copies the PasswordBox contents here before checking and
-    /// saving.
+    /// This is not observable. The window copies the PasswordBox contents here whenever they
+    /// change.
     /// </summary>
     public string HasloSql { get; set; } = "";
 

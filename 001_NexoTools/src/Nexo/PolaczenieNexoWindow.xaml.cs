@@ -18,16 +18,16 @@ public partial class PolaczenieNexoWindow : Window
         InitializeComponent();
         _vm = vm;
         DataContext = vm;
-        // PasswordBox.Password cannot be bound, so passwords are copied by hand.
+        // PasswordBox.Password cannot be bound, so passwords are copied by hand, on every change,
+        // so that refreshing databases and operators uses what was just typed.
         HasloSqlBox.Password = vm.HasloSql;
         HasloOperatoraBox.Password = vm.HasloOperatora;
+        HasloSqlBox.PasswordChanged += (_, _) => _vm.HasloSql = HasloSqlBox.Password;
+        HasloOperatoraBox.PasswordChanged += (_, _) => _vm.HasloOperatora = HasloOperatoraBox.Password;
     }
 
     private async void Zapisz_Click(object sender, RoutedEventArgs e)
     {
-        // Copied before SprawdzAsync, which reads them through DoUstawien.
-        _vm.HasloSql = HasloSqlBox.Password;
-        _vm.HasloOperatora = HasloOperatoraBox.Password;
         // Blocks a second check while one runs. It is re-enabled even after a failed check.
         ZapiszButton.IsEnabled = false;
         try
