@@ -33,10 +33,13 @@ public class RegulyPlatformyTests
     }
 
     [Fact]
-    public void Typ_kontrahenta_slownie_i_liczba()
+    public void Typ_kontrahenta_i_rodzaj_towaru_slownie_i_liczba()
     {
         var typy = Przetworz(186, "Odbiorca", "dostawca", "odbiorca i dostawca", "02", "4", "").Select(r => r.knt_Typ);
         Assert.Equal([1, 2, 3, 2, null, null], typy);
+
+        var rodzaje = Przetworz(2, "Komplet", "usługa", "opakowanie", "opłata", "towar", "8", "inny", "").Select(r => r.tw_Rodzaj);
+        Assert.Equal([8, 2, 4, 16, 1, 8, 0, 0], rodzaje);
     }
 
     private static readonly NazwyZBazy Nazwy = new(

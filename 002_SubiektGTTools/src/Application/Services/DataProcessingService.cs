@@ -40,9 +40,9 @@ namespace SubiektGTTools.Application.Services
                     switch (doPole.IdPoleSubiekt)
                     {
                         // int.TryParse takes whole numbers only, so "12.0", "12,5" or text stores
-                        // 0. A blank cell also stores 0.
+                        // 0. A blank cell also stores 0. The kind also takes its name as a word.
                         case 1: d.tw_Id = int.TryParse(val, out int tid) ? tid : 0; break;
-                        case 2: d.tw_Rodzaj = int.TryParse(val, out int tr) ? tr : 0; break;
+                        case 2: d.tw_Rodzaj = ParseRodzajTowaru(val); break;
                         case 3: d.tw_Symbol = val; break;
                         case 4: d.tw_Nazwa = val; break;
                         case 5: d.tw_Opis = val; break;
@@ -297,6 +297,23 @@ namespace SubiektGTTools.Application.Services
             if (s == "1" || s == "true" || s == "tak" || s == "t" || s == "y" || s == "yes") return true;
             if (s == "0" || s == "false" || s == "nie" || s == "n" || s == "no") return false;
             return null;
+        }
+
+        /// <summary>
+        /// Maps towar, usługa, opakowanie, komplet and opłata to 1, 2, 4, 8 and 16, the codes of the
+        /// nexo templates. Any other value is read as a whole number, and other text gives 0.
+        /// </summary>
+        private static int ParseRodzajTowaru(string v)
+        {
+            switch (v?.Trim().ToLowerInvariant())
+            {
+                case "towar": return 1;
+                case "usługa": return 2;
+                case "opakowanie": return 4;
+                case "komplet": return 8;
+                case "opłata": return 16;
+                default: return int.TryParse(v, out int r) ? r : 0;
+            }
         }
 
         /// <summary>
