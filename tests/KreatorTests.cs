@@ -17,7 +17,7 @@ namespace NexoTools.Tests;
 /// </summary>
 public class KreatorTests
 {
-    private static WizardViewModel Kreator(ProfilAplikacji profil)
+    private static WizardViewModel Kreator(ProfilAplikacji profil, IExtendedFieldsService? polaKreatora = null)
     {
         var magazyn = new MagazynUstawienNexo(profil);
         var sfera = new SferaNexoService(magazyn);
@@ -26,7 +26,7 @@ public class KreatorTests
         var importer = new ImporterNexo(new TowaryNexo(sfera, slowniki, pola), new KontrahenciNexo(sfera, slowniki, pola),
             new DokumentyNexo(sfera), new SkladnikiNexo(sfera), slowniki);
         return new WizardViewModel(new FileImportService(), new DataProcessingService(), sfera, importer, new KatalogPolNexo(),
-            null!, profil, new MappingStore(profil), new LicenseStore(profil), new ExportTemplateService(), pola,
+            null!, profil, new MappingStore(profil), new LicenseStore(profil), new ExportTemplateService(), polaKreatora ?? pola,
             new EksportNexo(sfera));
     }
 
@@ -37,7 +37,17 @@ public class KreatorTests
         await vm.WczytajPlikCommand.ExecuteAsync(null);
     }
 
-    private static int Pole(WizardViewModel vm, string kolumna) => vm.Mapowania.Single(m => m.NazwaKolumny == kolumna).IdPoleSubiekt;
+    /// <summary>Pola rozszerzone towaru, jakie PolaWlasneNexo wczytałoby z bazy.</summary>
+    private sealed class PolaZBazy(params ExtendedFieldDef[] pola) : IExtendedFieldsService
+    {
+        public IReadOnlyList<ExtendedFieldDef> Pola => pola;
+        public IReadOnlyList<ExtendedFieldDef> PolaKontrahenci => [];
+        public Task<IReadOnlyList<ExtendedFieldDef>> ZaladujDlaTowaruAsync(CancellationToken ct = default) => Task.FromResult(Pola);
+        public Task<IReadOnlyList<ExtendedFieldDef>> ZaladujDlaKontrahentaAsync(CancellationToken ct = default) => Task.FromResult(PolaKontrahenci);
+        public void Wyczysc() { }
+        public ExtendedFieldDef? ZnajdzPoPwpId(int pwpId) => null;
+        public ExtendedFieldDef? ZnajdzPoPwpIdKontrahenta(int pwpId) => null;
+    }
 
     [Fact]
     public async Task Plik_towarow_mapuje_sie_automatycznie_a_mapowanie_zostaje_zapamietane()
@@ -74,10 +84,40 @@ public class KreatorTests
         Assert.Equal(["A1", "Młotek", "5901234123457", "10,50", "x"], podglad.Rows[0].ItemArray);
         Assert.Equal(2, podglad.Rows.Count);
 
-        // Następny plik tego typu: zapamiętany klucz i kolumna bez nazwy technicznej.
+        // Inny typ importu: plik trzeba wczytać i zmapować od nowa.
+        vm.WrocDoCommand.Execute(WizardKrok.WybierzTyp);
+        vm.WybierzTypCommand.Execute(TypImportu.Kontrahenci);
+        await vm.DalejCommand.ExecuteAsync(null);
+        Assert.Equal((WizardKrok.WczytajPlik, false), (vm.AktualnyKrok, vm.MoznaDalej));
+
+        // Następny plik tego typu: zapamiętany klucz i kolumna bez nazwy technicznej; dwie kolumny
+        // o tej samej nazwie dostają to samo pole, a do pamięci trafia pierwsza.
         var nastepny = Kreator(profil);
         Assert.Equal(KluczImportu.Symbol, nastepny.KluczImportu);
-        await Wczytaj(nastepny, "Uwagi magazynu;Symbol\nz;C3\n");
-        Assert.Equal((20, 3, true), (Pole(nastepny, "Uwagi magazynu"), Pole(nastepny, "Symbol"), nastepny.KluczZmapowany));
+        await nastepny.DalejCommand.ExecuteAsync(null);
+        await nastepny.DalejCommand.ExecuteAsync(null);
+        await Wczytaj(nastepny, "Uwagi magazynu;Symbol;Uwagi magazynu\nz;C3;w\n");
+        Assert.Equal([20, 3, 20], nastepny.Mapowania.Select(m => m.IdPoleSubiekt));
+        Assert.True(nastepny.KluczZmapowany);
+        await nastepny.DalejCommand.ExecuteAsync(null);
+        await nastepny.DalejCommand.ExecuteAsync(null);
+        Assert.Equal(WizardKrok.Podglad, nastepny.AktualnyKrok);
+        Assert.Equal(2, new MappingStore(profil).Wczytaj(TypImportu.Towary)!.KolumnaDoPolaId.Count);
+    }
+
+    [Fact]
+    public async Task Szablon_z_polem_rozszerzonym_wczytuje_sie_z_mapowaniem()
+    {
+        var profil = TestProfil.Nowy();
+        var vm = Kreator(profil, new PolaZBazy(new ExtendedFieldDef(5, "Marka", "Marka", 1)));
+        vm.WybierzTypCommand.Execute(TypImportu.Towary);
+        var sciezka = Path.Combine(TestProfil.NowyKatalog(), "szablon.xlsx");
+        new ExportTemplateService().EksportujXlsx(sciezka, [vm.WszystkiePola.Single(f => f.Pole == "tw_Symbol"),
+            new SubiektField(10005, "PoleRozszerzone:Marka", "📋 Marka (pole rozszerzone)", TypImportu.Towary)]);
+
+        vm.SciezkaPlik = sciezka;
+        await vm.WczytajPlikCommand.ExecuteAsync(null);
+
+        Assert.Equal([3, 10005], vm.Mapowania.Select(m => m.IdPoleSubiekt));
     }
 }

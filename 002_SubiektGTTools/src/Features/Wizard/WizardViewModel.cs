@@ -106,6 +106,7 @@ public partial class WizardViewModel : ObservableObject
     {
         // The remembered key is restored first so that filtering and key markers below use it.
         PrzywrocZapamietanyKlucz();
+        PlikWczytany = false;
         OdswiezFiltrowanePola();
         OdswiezDokumentPolaPozycji();
         OnPropertyChanged(nameof(NazwaTypuImportu));
@@ -549,7 +550,9 @@ public partial class WizardViewModel : ObservableObject
         {
             if (string.Equals(trimmed, def.Nazwa, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(trimmed, "PoleRozszerzone:" + def.Nazwa, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(trimmed, "PoleRozszerzone_" + def.Nazwa, StringComparison.OrdinalIgnoreCase))
+                || string.Equals(trimmed, "PoleRozszerzone_" + def.Nazwa, StringComparison.OrdinalIgnoreCase)
+                // A template header ends in the bracketed tag, e.g. "📋 Marka (pole rozszerzone) [PoleRozszerzone:Marka]".
+                || trimmed.EndsWith("[PoleRozszerzone:" + def.Nazwa + "]", StringComparison.OrdinalIgnoreCase))
                 return baseId + def.PwpId;
         }
 
@@ -768,13 +771,14 @@ public partial class WizardViewModel : ObservableObject
 
     private void ZapiszMapowanieDoPamieci()
     {
-        // Only mapped columns are stored, together with the key, so PrzywrocZapamietanyKlucz can
-        // restore the key when the type is picked.
+        // Only mapped columns are stored (the first of each name), together with the key, so
+        // PrzywrocZapamietanyKlucz can restore the key when the type is picked.
         var saved = new SavedMapping
         {
             Klucz = KluczImportu,
             KolumnaDoPolaId = Mapowania
                 .Where(m => m.IdPoleSubiekt > 0)
+                .DistinctBy(m => m.NazwaKolumny)
                 .ToDictionary(m => m.NazwaKolumny, m => m.IdPoleSubiekt),
         };
         _mappingStore.Zapisz(TypImportu, saved);
@@ -1502,6 +1506,7 @@ public partial class WizardViewModel : ObservableObject
             WizardKrok.WczytajPlik => TypImportu == TypImportu.Dokumenty ? WizardKrok.SzukajDokumentu : WizardKrok.WybierzTyp,
             WizardKrok.MapujKolumny => WizardKrok.WczytajPlik,
             WizardKrok.Podglad => WizardKrok.MapujKolumny,
+            WizardKrok.BrakujaceTowary => WizardKrok.Podglad,
             WizardKrok.Import => WizardKrok.Podglad,
             _ => AktualnyKrok,
         };
