@@ -54,6 +54,14 @@ public class SferaNexoTests
         Assert.Equal(("123 456", true), (k.Kontakty.Single().Wartosc, k.Kontakty.Single().Podstawowy));
         Assert.Equal(["Hurt"], k.Grupy.Select(g => g.Nazwa));
         Assert.Equal((byte)2, k.Zgody.Single().Status);
+
+        // Nieznana forma płatności daje uwagę, a domyślna forma zostaje.
+        var domyslna = new FormaPlatnosciPodmiotu { Procent = 100m };
+        k.DomyslneFormyPlatnosci.Add(domyslna);
+        (plan.IdIstniejacy, plan.FormaPlatnosciId, uwagi) = (wynik.Id, 99, new Uwagi());
+        Assert.True(KontrahenciZapisNexo.Zapisz(sesja, plan, new ProcessedRecord(), new CleanupOptions(), uwagi).Ok);
+        Assert.Contains("forma płatności", uwagi.ToString());
+        Assert.Same(domyslna, k.DomyslneFormyPlatnosci.Single());
     }
 
     [Fact]

@@ -194,6 +194,9 @@ public static class KontrahenciZapisNexo
                     return;
                 }
 
+                // An unknown id makes First throw before the defaults are touched, and Probuj turns
+                // that into a note.
+                FormaPlatnosci forma = u.FormyPlatnosci().Dane.Wszystkie().First(x => x.Id == fid);
                 foreach (FormaPlatnosciPodmiotu f in d.DomyslneFormyPlatnosci.ToList())
                 {
                     d.DomyslneFormyPlatnosci.Remove(f);
@@ -201,8 +204,7 @@ public static class KontrahenciZapisNexo
 
                 FormaPlatnosciPodmiotu fp = new();
                 d.DomyslneFormyPlatnosci.Add(fp);
-                // An unknown id makes First throw, and Probuj turns that into a note.
-                fp.FormaPlatnosci = u.FormyPlatnosci().Dane.Wszystkie().First(x => x.Id == fid);
+                fp.FormaPlatnosci = forma;
                 fp.Procent = 100m;
             });
         }
