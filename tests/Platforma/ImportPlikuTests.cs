@@ -29,6 +29,11 @@ public class ImportPlikuTests
 
         Assert.Equal(["A1", "B2"], rekordy.Select(r => r.tw_Symbol));
         Assert.Equal(["Młotek; stalowy", "Klucz"], rekordy.Select(r => r.tw_Nazwa));
+
+        // Pusty plik daje puste kolumny i dane.
+        File.WriteAllText(sciezka, "");
+        var (naglowki, dane) = await new FileImportService().WczytajPlikAsync(sciezka);
+        Assert.Equal((0, 0), (naglowki.Count, dane.Count));
     }
 
     [Fact]

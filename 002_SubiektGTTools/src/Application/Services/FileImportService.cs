@@ -112,9 +112,9 @@ public class FileImportService : IFileImportService
         using var csv = new CsvReader(reader, config);
 
         // Czytaj nagłówki
-        csv.Read();
-        csv.ReadHeader();
-        // With no header record, no columns are produced and the row loop adds no cells.
+        // An empty file has no header record: no columns are produced and the row loop adds no
+        // cells.
+        if (csv.Read()) csv.ReadHeader();
         var naglowkiPliku = csv.HeaderRecord ?? Array.Empty<string>();
 
         for (var i = 0; i < naglowkiPliku.Length; i++)

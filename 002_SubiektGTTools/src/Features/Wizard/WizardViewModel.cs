@@ -1324,6 +1324,8 @@ public partial class WizardViewModel : ObservableObject
             var colName = fields.TryGetValue(m.IdPoleSubiekt, out var field) ? field.Nazwa : m.NazwaKolumny;
             if (wynikTable.Columns.Contains(colName))
                 colName = field?.Pole ?? (colName + " (" + m.NazwaKolumny + ")");
+            if (wynikTable.Columns.Contains(colName))
+                colName += " (" + m.NazwaKolumny + ")";
             wynikTable.Columns.Add(colName);
         }
         wynikTable.Columns.Add("__Status");
