@@ -172,7 +172,10 @@ public partial class ExportDanychViewModel : ObservableObject
     {
         try
         {
-            var grupy = await _exportService.PobierzGrupyAsync(Typ);
+            var typ = Typ;
+            var grupy = await _exportService.PobierzGrupyAsync(typ);
+            // Groups of a type the user has left while they loaded are dropped.
+            if (typ != Typ) return;
             Grupy.Clear();
             // The "any" entry always goes first, so index 0 is what resets pick.
             Grupy.Add(new GrupaItem(-1, "(dowolna)"));
@@ -203,7 +206,11 @@ public partial class ExportDanychViewModel : ObservableObject
                 Nazwa   = string.IsNullOrWhiteSpace(FiltNazwa)   ? null : FiltNazwa
             };
 
-            var rekordy = await _exportService.PobierzRekordyAsync(Typ, filters);
+            var typ = Typ;
+            var rekordy = await _exportService.PobierzRekordyAsync(typ, filters);
+            // Rows of a type the user has left while they loaded are dropped, so their IDs are
+            // not ticked under the new type.
+            if (typ != Typ) return;
             Rekordy.Clear();
             foreach (var r in rekordy)
             {
